@@ -77,8 +77,7 @@ namespace Belmetra.Client.Operations
                             {
                                 // Each attachment has its own try, so one failed download is
                                 // logged and skipped while the rest are still attached.
-                                DocumentOperations ops = new DocumentOperations(null, token);
-                                string localPath = ops.ProcessAttachmentUrl(attachment, token);
+                                string localPath = ProcessAttachmentUrl(attachment, token);
                                 // A null or empty path means the download failed, and that
                                 // attachment is left out.
                                 if (!string.IsNullOrEmpty(localPath))
@@ -154,7 +153,7 @@ namespace Belmetra.Client.Operations
                     {
                         id = fileId,
                         name = fileName,
-                        itemType = "FILE",
+                        type = "FILE",
                         url = attachmentUrl
                     };
                     

@@ -1,4 +1,3 @@
-using Belmetra.OutlookInterop;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
