@@ -172,8 +172,10 @@ namespace Belmetra.Client {
 
 		internal void InitializeList()
 		{
-			// Enumeration runs on its own thread; the token is never cancelled in this class.
+			// Enumeration runs on its own STA thread, which EnumerateStores requires; the token is
+			// never cancelled in this class.
 			Thread h = new Thread(new ThreadStart(() => { OutlookClient.EnumerateStores(true, cancellationTokenSource.Token); }));
+			h.SetApartmentState(ApartmentState.STA);
 			h.Start();
 		}
 	}
@@ -211,6 +213,14 @@ namespace Belmetra.Client {
 	public class OpenUrlRequest : ClientOperation
 	{
 		public string url { get; set; }
+	}
+
+	public class ComposeRequest : ClientOperation
+	{
+		public string body { get; set; }
+		public string subject { get; set; }
+		public string to { get; set; }
+		public string from { get; set; }
 	}
 
 	public class NotifyRequest : ClientOperation
