@@ -1,4 +1,3 @@
-using Belmetra.Client.Model;
 using Belmetra.Client.Webview;
 using System;
 using System.Diagnostics;
@@ -153,7 +152,7 @@ namespace Belmetra.Client.Operations
                         {
                             try
                             {
-                                return doOpen(mapiNameSpace, entryId, url, token);
+                                return SearchStores(entryId, containerFile, path, url, mapiNameSpace, false, token, item => MatchesExpected(item, expected), e => searchError = e);
                             }
                             catch (System.Exception e)
                             {

@@ -296,6 +296,18 @@ namespace Belmetra.Client.Operations
 		}
 
 		/// <summary>
+		/// Passes a resolved item through MatchesExpected; a rejected item is released and null
+		/// returned, so the caller goes on to the next lookup.
+		/// </summary>
+		static object FilterExpected(object candidate, ExpectedItem expected)
+		{
+			if (MatchesExpected(candidate, expected))
+				return candidate;
+			SafeReleaseComObject(candidate, "rejected item");
+			return null;
+		}
+
+		/// <summary>
 		/// Subjects are compared whitespace-insensitively and
 		/// case-insensitively, with runs of whitespace collapsed.
 		/// </summary>
