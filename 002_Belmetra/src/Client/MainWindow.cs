@@ -3,7 +3,6 @@ using System.Windows;
 using belmetra_base;
 using Belmetra.Client.Log;
 using Belmetra.Client.Webview;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using static belmetra_base.BelmetraIpc;
 
@@ -19,12 +18,10 @@ namespace Belmetra.Client
 		private readonly WebView2 webView = new WebView2();
 		private readonly WizardOperations wizard = new WizardOperations();
 		private readonly WebViewTab tab;
-		private readonly LogModel logModel;
 
 		public MainWindow(string url, WizardMode mode, LogModel logModel)
 		{
 			this.url = url.TrimEnd('/');
-			this.logModel = logModel;
 			Title = "Belmetra";
 			Width = 1200;
 			Height = 800;
@@ -37,23 +34,16 @@ namespace Belmetra.Client
 			}
 			if (App.Minimize)
 				WindowState = WindowState.Minimized;
+			webView.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = WebViewOperations.CacheFolder() };
+			webView.CoreWebView2InitializationCompleted += (s, e) =>
+			{
+				if (e.IsSuccess)
+					CookieManager.Register(webView.CoreWebView2.CookieManager);
+				else
+					Base.Critical("Unable to start the web view", e.InitializationException);
+			};
+			webView.Source = new Uri(this.url + (mode == WizardMode.Wizard ? "/wizard" : "/"));
 			Show();
-			Initialize(mode == WizardMode.Wizard ? "/wizard" : "/");
-		}
-
-		private async void Initialize(string page)
-		{
-			try
-			{
-				var environment = await CoreWebView2Environment.CreateAsync(null, WebViewOperations.CacheFolder());
-				await webView.EnsureCoreWebView2Async(environment);
-				CookieManager.Register(webView.CoreWebView2.CookieManager);
-				webView.CoreWebView2.Navigate(url + page);
-			}
-			catch (Exception e)
-			{
-				Base.Critical("Unable to start the web view", e);
-			}
 		}
 
 		/// <summary>
@@ -85,7 +75,7 @@ namespace Belmetra.Client
 					WindowState = WindowState.Normal;
 				Show();
 				Activate();
-				webView.CoreWebView2.Navigate(url + page);
+				webView.Source = new Uri(url + page);
 			});
 		}
 	}
