@@ -68,9 +68,18 @@ namespace Belmetra.Client
 				process = new Process { StartInfo = info };
 				process.OutputDataReceived += (s, e) => Log(LogLevel.Info, e.Data);
 				process.ErrorDataReceived += (s, e) => Log(LogLevel.Error, e.Data);
-				process.Start();
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
+				try
+				{
+					process.Start();
+					process.BeginOutputReadLine();
+					process.BeginErrorReadLine();
+				}
+				catch (Exception e)
+				{
+					Logger.Error($"Unable to start {BackendPath} {command}", e);
+					process.Dispose();
+					process = null;
+				}
 			}
 		}
 
