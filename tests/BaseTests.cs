@@ -42,9 +42,9 @@ namespace Belmetra.Tests
         }
 
         [Fact]
-        public void NumberTooLargeForInt16KeepsEarlierFields()
+        public void TextThatIsNoNumberKeepsEarlierFields()
         {
-            var q = new ServerQuery("#40000#invoice");
+            var q = new ServerQuery("#many#invoice");
             Assert.Equal(1000, q._maxResults);
             Assert.Equal("", q._sourceRestriction);
             Assert.Equal("", q._searchtext);
@@ -60,6 +60,9 @@ namespace Belmetra.Tests
             Assert.Equal(s, back.MyToString());
             Assert.Equal("report", back._searchtext);
             Assert.Equal(300, back._Viewsize);
+            var hash = new ServerQuery { _searchtext = "C# #2" };
+            var hashBack = new ServerQuery(hash.MyToString());
+            Assert.Equal("C# #2", hashBack._searchtext);
         }
     }
 

@@ -54,9 +54,9 @@ namespace Belmetra
                     this._clientLowerThan10 = true;
                     return;
                 }
-                // Splitting on '#' makes tokens[0] the empty string before the leading '#'. Any
-                // '#' inside the search text also splits it, so the token count changes.
-                string[] tokens = this._inputtext.Split('#');
+                // Splitting on '#' makes tokens[0] the empty string before the leading '#'. At most
+                // eight tokens are made, so a '#' inside the full form's search text stays in it.
+                string[] tokens = this._inputtext.Split('#', 8);
                 if ((tokens.Length == 0))
                 {
                     this._searchtext = this._inputtext;
@@ -70,9 +70,9 @@ namespace Belmetra
                 // Three tokens is the short form "#max#text" and sets only the limit and the text.
                 if ((tokens.Length == 3))
                 {
-                    // Convert.ToInt16 throws for values above 32767, so the remaining fields keep
+                    // Convert.ToInt32 throws for text that is no number, so the remaining fields keep
                     // what was already set.
-                    this._maxResults = System.Convert.ToInt16(tokens[1]);
+                    this._maxResults = System.Convert.ToInt32(tokens[1]);
                     this._searchtext = tokens[2];
                     if ((this._sourceRestriction == ""))
                     {
@@ -84,13 +84,13 @@ namespace Belmetra
                 // The full form needs eight tokens: "#max#sources#offset#sort#asc#viewsize#text".
                 // Fewer tokens throw, and the catch leaves the earlier fields filled.
                 this._usesMultiView = true;
-                this._maxResults = System.Convert.ToInt16(tokens[1]);
+                this._maxResults = System.Convert.ToInt32(tokens[1]);
                 this._sourceRestriction = tokens[2];
                 if ((this._sourceRestriction == ""))
                 {
                     this._sourceRestriction = "pfpmlf";
                 }
-                this._viewOffset = System.Convert.ToInt16(tokens[3]);
+                this._viewOffset = System.Convert.ToInt32(tokens[3]);
                 this._sortField = tokens[4];
                 if ((this._sortField == ""))
                 {
@@ -102,7 +102,7 @@ namespace Belmetra
                 {
                     this._ascSort = false;
                 }
-                this._Viewsize = System.Convert.ToInt16(tokens[6]);
+                this._Viewsize = System.Convert.ToInt32(tokens[6]);
                 // A view size of 0 means the default of 1000.
                 if ((this._Viewsize == 0))
                 {
@@ -120,8 +120,8 @@ namespace Belmetra
             // Lower-cases the sources string and replaces "fs" with "lf". This changes the stored
             // field as well as the output.
             this._sourceRestriction = this._sourceRestriction.ToLower().Replace("fs", "lf");
-            // Writes the eight-token form that FillFromQuery reads back. A '#' in the search text
-            // will shift the tokens when the string is parsed again.
+            // Writes the eight-token form that FillFromQuery reads back, a '#' in the search text
+            // included.
             return (("#" + this._maxResults + "#" + this._sourceRestriction + "#" + this._viewOffset + "#" + this._sortField + "#" + this._ascSort.ToString().ToLower() + "#" + this._Viewsize + "#" + this._searchtext));
         }
         
