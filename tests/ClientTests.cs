@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -73,12 +74,12 @@ namespace Belmetra.Tests
         {
             var listener = LoopbackServer.Start(context =>
             {
-                bool known = context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("anna:secret"));
+                bool known = context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("anna:sécret"));
                 context.Response.StatusCode = known ? 200 : 401;
             }, out string url);
             var wizard = new WizardOperations();
 
-            var ok = await wizard.AuthenticateServer(null, new LoginClientRequest { server = url, username = "anna", password = "secret" });
+            var ok = await wizard.AuthenticateServer(null, new LoginClientRequest { server = url, username = "anna", password = "sécret" });
             var denied = await wizard.AuthenticateServer(null, new LoginClientRequest { server = url, username = "anna", password = "wrong" });
             listener.Stop();
             string refusedUrl = $"http://127.0.0.1:{LoopbackServer.FreePort()}/";
@@ -87,6 +88,22 @@ namespace Belmetra.Tests
             Assert.Equal((AuthStatus.Success, url), (ok.status, ok.url));
             Assert.Equal((AuthStatus.AuthenticationError, url), (denied.status, denied.url));
             Assert.Equal((AuthStatus.TechnicalError, refusedUrl), (refused.status, refused.url));
+
+            // An attempt that throws still answers the page; the answer is logged as it is posted.
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));
+            try { await wizard.AuthenticateServer(null, new LoginClientRequest { server = null }); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("{\"status\":\"TechnicalError\",\"url\":null", log.ToString());
+        }
+
+        [Fact]
+        public void NodesSortByNameWithTopNodesLast()
+        {
+            var nodes = new List<Node> { new Node { name = "b", top = true }, new Node { name = "c" }, new Node { name = "a", top = true }, new Node { name = "d" } };
+            nodes.Sort();
+            Assert.Equal(new[] { "c", "d", "a", "b" }, nodes.ConvertAll(n => n.name));
         }
     }
 }

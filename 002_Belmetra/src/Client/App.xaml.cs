@@ -91,17 +91,17 @@ namespace Belmetra.Client
             Logger.Info($"OnInstanceInvoked with params" + newParams?.ToString());
 
             // A command takes precedence over a search; commands other than "settings" are
-            // ignored.
+            // ignored, and so is a launch forwarded before the thin client's window exists.
             if (!string.IsNullOrEmpty(newParams.Command))
             {
                 if (newParams.Command == "settings")
                 {
-                    mainWindow.ShowSettings();
+                    mainWindow?.ShowSettings();
                 }
             }
             else
             {
-                mainWindow.Query(newParams);
+                mainWindow?.Query(newParams);
             }
         }
         protected override void OnStartup(StartupEventArgs e)

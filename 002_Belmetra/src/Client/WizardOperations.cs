@@ -80,8 +80,9 @@ namespace Belmetra.Client {
 			catch (Exception e)
 			{
 				Logger.Error("Error authenticating", e);
+				Operations.Operations.PostMessage(tab, new LoginClientResponse(AuthStatus.TechnicalError, msg.server, e.Message));
 			}
-			// Null means the attempt threw and the page got no message.
+			// Null means the attempt threw; the page got a technical error.
 			return null;
 		}
 
@@ -99,6 +100,7 @@ namespace Belmetra.Client {
 			catch (Exception e)
 			{
 				Logger.Error("Error authenticating", e);
+				Operations.Operations.PostMessage(tab, new LoginClientResponse(AuthStatus.TechnicalError, msg.server, e.Message));
 			}
 			return null;
 		}
@@ -133,19 +135,18 @@ namespace Belmetra.Client {
 				};
 			}
 
-			HttpClient httpClient = new HttpClient(httpHandler);
+			using HttpClient httpClient = new HttpClient(httpHandler);
 			
 			var credential = new System.Net.NetworkCredential(username, password);
 			
-			// Credentials go as a Basic header on every request; ASCII encoding turns any
-			// non-ASCII character in the name or password into "?".
+			// Credentials go as a Basic header on every request, encoded as UTF-8.
 			httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
 				"Basic",
-				Convert.ToBase64String(Encoding.ASCII.GetBytes($"{credential.UserName}:{credential.Password}")));
+				Convert.ToBase64String(Encoding.UTF8.GetBytes($"{credential.UserName}:{credential.Password}")));
 
 			try
 			{
-				var response = await httpClient.GetAsync(serverUrl);
+				using var response = await httpClient.GetAsync(serverUrl);
 
 				if (response.IsSuccessStatusCode)
 					return new AuthResult(AuthStatus.Success, null);
@@ -198,9 +199,9 @@ namespace Belmetra.Client {
 		public int CompareTo(Node other)
 		{
 			if (other == null) return 1;
-			// A top node sorts after every other node, including another top node, so two top
-			// nodes each rank above the other.
-			if (top) return 1;
+			// A top node sorts after every node that is not top; nodes of the same kind sort by
+			// name.
+			if (top != other.top) return top ? 1 : -1;
 			return name.CompareTo(other.name);
 		}
 	}
