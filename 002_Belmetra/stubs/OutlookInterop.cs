@@ -124,6 +124,7 @@ namespace Microsoft.Office.Interop.Outlook
         string CC { get; set; }
         string Body { get; set; }
         string HTMLBody { get; set; }
+        string SentOnBehalfOfName { get; set; }
         OlBodyFormat BodyFormat { get; }
         string EntryID { get; }
         string MessageClass { get; }
@@ -180,6 +181,7 @@ namespace Microsoft.Office.Interop.Outlook
         olPrimaryExchangeMailbox = 0,
         olExchangeMailbox = 1,
         olExchangePublicFolder = 2,
+        olNotExchange = 3,
         olAdditionalExchangeMailbox = 4
     }
 

@@ -22,6 +22,8 @@ namespace Belmetra.Client
         private ProcessControl previewService;
         private ProcessControl processService;
         private readonly bool showWindow;
+        private readonly object previewLock = new object();
+        private readonly object processLock = new object();
         private int indexPort = 7575;
         private int previewPort = 7576;
         private int processPort = 7577;
@@ -92,8 +94,9 @@ namespace Belmetra.Client
                 Console.WriteLine("starting preview service");
                 new Thread(new ThreadStart(delegate
                    {
-                       // The null check runs before the sleep, so two calls close together can
-                       // both pass it and both create a service.
+                       // The check and the start run under one lock, so two calls close together
+                       // create one service.
+                       lock (previewLock)
                        if (previewService == null)
                        {
 
@@ -122,6 +125,7 @@ namespace Belmetra.Client
                 Console.WriteLine("starting processor service");
                 new Thread(new ThreadStart(delegate
                 {
+                    lock (processLock)
                     if (processService == null)
                     {
                         Thread.Sleep(delay);
@@ -229,9 +233,8 @@ namespace Belmetra.Client
                 client.Timeout = TimeSpan.FromSeconds(30);
                 client.DefaultRequestHeaders.Accept.Add(
                     new MediaTypeWithQualityHeaderValue("text/plain"));
-                // .Result blocks the calling thread until a response arrives or the 30 s timeout
-                // expires.
-                var response = client.GetAsync("/api/s").Result; ;
+                // Awaited, so the calling thread is not blocked while the service answers.
+                var response = await client.GetAsync("/api/s");
                 string s;
                 if (response.IsSuccessStatusCode)
                 {

@@ -37,10 +37,11 @@ namespace Belmetra.Client.Operations
                     {
                         continue;
                     }
-                    // Only Exchange mailbox stores and stores whose type reads as 0 are
-                    // considered, unless bruteForce is set. With bruteForce, every store is tried
-                    // and the file-path and record-key checks are bypassed.
-                    if (bruteForce || store.ExchangeStoreType == OlExchangeStoreType.olExchangeMailbox || ((int)store.ExchangeStoreType) == 0)
+                    // Only Exchange mailbox stores, stores whose type reads as 0 and non-Exchange
+                    // (personal folder) stores are considered, unless bruteForce is set. With
+                    // bruteForce, every store is tried and the file-path and record-key checks are
+                    // bypassed.
+                    if (bruteForce || store.ExchangeStoreType == OlExchangeStoreType.olExchangeMailbox || ((int)store.ExchangeStoreType) == 0 || store.ExchangeStoreType == OlExchangeStoreType.olNotExchange)
                     {
                         try
                         {
@@ -86,6 +87,7 @@ namespace Belmetra.Client.Operations
                                 if (folder != null)
                                 {
                                     object matchingItems = null;
+                                    Items folderItems = null;
                                     try
                                     {
                                         Logger.Info("Matching folder found: " + folder.Name);
@@ -93,7 +95,7 @@ namespace Belmetra.Client.Operations
                                         // read below throws and the store-level catch handles it.
                                         // An empty folder therefore cannot supply an ID prefix,
                                         // and that store is skipped.
-                                        matchingItems = folder.Items.GetFirst();
+                                        matchingItems = (folderItems = folder.Items).GetFirst();
                                         dynamic matchingItemEntryId = ((dynamic)matchingItems).EntryID;
                                         Logger.Info($"Matching item found: {matchingItemEntryId}");
 
@@ -127,11 +129,12 @@ namespace Belmetra.Client.Operations
                                     }
                                     finally
                                     {
-                                        // The first folder item and the folder are released
-                                        // whether the item is accepted, rejected or throws. The
-                                        // accepted item itself is not released here, because it is
-                                        // returned to the caller.
+                                        // The first folder item, the items and the folder are
+                                        // released whether the item is accepted, rejected or
+                                        // throws. The accepted item itself is not released here,
+                                        // because it is returned to the caller.
                                         SafeReleaseComObject(matchingItems, "matchingItems");
+                                        SafeReleaseComObject(folderItems, "folderItems");
                                         SafeReleaseComObject(folder, "matchingFolder");
                                     }
                                 }

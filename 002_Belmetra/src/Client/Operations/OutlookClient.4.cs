@@ -56,6 +56,8 @@ namespace Belmetra.Client.Operations
 
                 if (!string.IsNullOrEmpty(to))
                     newItem.To = to;
+                if (!string.IsNullOrEmpty(from))
+                    newItem.SentOnBehalfOfName = from;
                 if (!string.IsNullOrEmpty(cc))
                     newItem.CC = cc;
                 if (!string.IsNullOrEmpty(subject))
@@ -208,8 +210,10 @@ namespace Belmetra.Client.Operations
                 outlookApp = appAndNamespace.Application;
 
                 inspectors = outlookApp.Inspectors;
-                // Polls in 100 ms steps until Outlook reports an active inspector.
-                while (outlookApp.ActiveInspector() == null)
+                // Polls in 100 ms steps, for at most about 10 s or until the token is cancelled,
+                // until Outlook reports an active inspector.
+                int waits = 0;
+                while (outlookApp.ActiveInspector() == null && !token.IsCancellationRequested && waits++ < 100)
                 {
                     Sleep(100, token);
                 }
@@ -475,6 +479,8 @@ namespace Belmetra.Client.Operations
                     outlookApp = appAndNamespace.Application;
                     outlookSession = appAndNamespace.NameSpace;
                     accounts = outlookSession.Accounts;
+                    o365 = exchange = false;
+                    o365Account = exchangeAccount = exchangeServer = null;
 
                     // Find Exchange/O365 account for auth metadata
                     int acctIdx = 0;
@@ -492,6 +498,7 @@ namespace Belmetra.Client.Operations
                                 o365Account = acct.SmtpAddress;
                                 o365 = true;
                                 MapiLogger.Info("Selected as O365 account: " + o365Account);
+                                SafeReleaseComObject(acct, "account");
                                 break;
                             }
                             else
@@ -502,9 +509,11 @@ namespace Belmetra.Client.Operations
                                 exchangeServer = acct.ExchangeMailboxServerName.ToLower();
                                 exchange = true;
                                 MapiLogger.Info("Selected as on-prem Exchange account: " + exchangeAccount + " server=" + exchangeServer);
+                                SafeReleaseComObject(acct, "account");
                                 break;
                             }
                         }
+                        SafeReleaseComObject(acct, "account");
                     }
                     if (!o365 && !exchange)
                     {
@@ -568,6 +577,7 @@ namespace Belmetra.Client.Operations
                         else
                         {
                             MapiLogger.Info("  -> SKIP unhandled store type");
+                            SafeReleaseComObject(store, "skipped store");
                         }
                     }
 
@@ -589,6 +599,8 @@ namespace Belmetra.Client.Operations
             {
                 MapiLogger.Error("=== EnumerateStores DONE: unexpected error ===", ex);
                 Logger.Error("Error enumerating folders", ex);
+                // A list left half built is not kept, so the next call enumerates again.
+                rootNodes = null;
                 return new EnumerateStoresResponse(AuthStatus.TechnicalError);
             }
             finally

@@ -301,9 +301,10 @@ namespace Belmetra.Client.Operations
             }
             catch (Exception ex) { MapiLogger.Error($"StoreID scan failed for '{store.DisplayName}'", ex); }
 
-            // This line is outside any try. If reading StoreID throws here, the exception reaches
-            // FetchCredentials, which reports TechnicalError.
-            MapiLogger.Info($"No SMTP address found for store '{store.DisplayName}' (StoreID={store.StoreID})");
+            // A StoreID that cannot be read is logged, and the store is skipped like any other
+            // store without an address.
+            try { MapiLogger.Info($"No SMTP address found for store '{store.DisplayName}' (StoreID={store.StoreID})"); }
+            catch (Exception ex) { MapiLogger.Error($"No SMTP address found for store '{store.DisplayName}'", ex); }
             return null;
         }
 
@@ -374,8 +375,10 @@ namespace Belmetra.Client.Operations
                         server = calculateServerName(account.ExchangeMailboxServerName);
                         username = account.SmtpAddress;
                         MapiLogger.Info($"Found Exchange account: {username} server={server}");
+                        SafeReleaseComObject(account, "account");
                         break;
                     }
+                    SafeReleaseComObject(account, "account");
                 }
 
                 if (server == null)
@@ -416,6 +419,7 @@ namespace Belmetra.Client.Operations
                                 MapiLogger.Info($"Skipping store '{mbStore.DisplayName}' - could not resolve SMTP");
                             }
                         }
+                        SafeReleaseComObject(mbStore, "mbStore");
                     }
                 }
                 finally
@@ -578,6 +582,7 @@ namespace Belmetra.Client.Operations
                     // root's children.
                     if (Folders.ContainsKey(path))
                     {
+                        SafeReleaseComObject(target, "root");
                         target = Folders[path];
                         // Do NOT release — the dictionary owns this COM object.
                         targetJustFromDictionary = true;
@@ -599,7 +604,9 @@ namespace Belmetra.Client.Operations
                         store.name = folder.Name;
                         store.path = folder.FolderPath;
                         // Counts every subfolder, including ones this filter would hide.
-                        store.hasChildren = folder.Folders.Count > 0;
+                        Folders subFolders = folder.Folders;
+                        store.hasChildren = subFolders.Count > 0;
+                        SafeReleaseComObject(subFolders, "subFolders");
                         results.Add(store);
 
                         // Store into the dictionary as-is.
@@ -612,7 +619,15 @@ namespace Belmetra.Client.Operations
                             {
                                 Folders.Add(store.path, folder);
                             }
+                            else
+                            {
+                                SafeReleaseComObject(folder, "folder (already cached)");
+                            }
                         }
+                    }
+                    else
+                    {
+                        SafeReleaseComObject(folder, "folder (filtered out)");
                     }
                 }
 
@@ -735,6 +750,8 @@ namespace Belmetra.Client.Operations
                     if (hr == 0x0009) // User cancelled login dialog
                     {
                         Logger.Info("User cancelled Outlook connection");
+                        SafeReleaseComObject(nameSpaceObject, "nameSpace (cancelled)");
+                        SafeReleaseComObject(application, "application (cancelled)");
                         throw new NotConnectedException(ex.Message);
                     }
                     else if (hr == 0x010A || ex.HResult == unchecked((int)0x80080005))

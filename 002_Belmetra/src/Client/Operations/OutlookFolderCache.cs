@@ -43,7 +43,7 @@ namespace Belmetra.Client.Operations
                 return cachedEntryId != null ? mapiNamespace.GetFolderFromID(cachedEntryId, store.StoreID) : null;
             }
 
-            // Any COM failure while searching is treated the same as not found and cached as such.
+            // A COM failure while searching is not cached, so a later lookup searches again.
             try
             {
                 // Adjust path based on store type
@@ -57,7 +57,7 @@ namespace Belmetra.Client.Operations
                     return folder;
                 }
             }
-            catch { }
+            catch { return null; }
 
             // Cache negative result
             _folderEntryIdCache[key] = null;
