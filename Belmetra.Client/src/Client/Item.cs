@@ -27,10 +27,10 @@ namespace Belmetra.Client
 		}
 	}
 
-	 public enum ItemlAction
+	 public enum EmailAction
     {
        /// <summary>
-       /// First member, so an unset ItemlAction defaults to None.
+       /// First member, so an unset EmailAction defaults to None.
        /// </summary>
        None,
        Reply,

@@ -180,7 +180,7 @@ namespace Belmetra.Client.Operations
         /// </summary>
         /// <param name="action">Action type</param>
         /// <param name="token">Cancellation token for operation</param>
-        internal static MailItem Action(ItemlAction action, CancellationToken token)
+        internal static MailItem Action(EmailAction action, CancellationToken token)
         {
             return Action(action, null, token);
         }
@@ -191,7 +191,7 @@ namespace Belmetra.Client.Operations
         /// <param name="action">Action tye</param>
         /// <param name="body">New email body</param>
         /// <param name="token">Cancellation token for operation</param>
-        internal static MailItem Action(ItemlAction action, string body, CancellationToken token)
+        internal static MailItem Action(EmailAction action, string body, CancellationToken token)
         {
             Microsoft.Office.Interop.Outlook.Application outlookApp = null;
             OutlookClient.ApplicationAndNamespace appAndNamespace = null;
@@ -255,34 +255,34 @@ namespace Belmetra.Client.Operations
         /// <param name="action">Action type</param>
         /// <param name="body">New email body</param>
         /// <param name="token">Cancellation token for operation</param>
-        internal static MailItem Action(Microsoft.Office.Interop.Outlook.Application app, MailItem currentItem, ItemlAction action, string body, CancellationToken token)
+        internal static MailItem Action(Microsoft.Office.Interop.Outlook.Application app, MailItem currentItem, EmailAction action, string body, CancellationToken token)
         {
             if (App.Policy.DisableOpenOutlook)
                 return null;
 
             // With action None or no item, null is returned and the item is left untouched.
-            if (action != ItemlAction.None && currentItem != null)
+            if (action != EmailAction.None && currentItem != null)
             {
                 MailItem item = currentItem;
                 MailItem newItem = null;
 
                 try
                 {
-                    if (action == ItemlAction.Reply)
+                    if (action == EmailAction.Reply)
                     {
                         // Reply, ReplyAll and Forward each return a new unsent MailItem, and the
                         // original stays open until the finally block.
                         newItem = item.Reply();
                     }
-                    else if (action == ItemlAction.ReplyAll)
+                    else if (action == EmailAction.ReplyAll)
                     {
                         newItem = item.ReplyAll();
                     }
-                    else if (action == ItemlAction.Forward)
+                    else if (action == EmailAction.Forward)
                     {
                         newItem = item.Forward();
                     }
-                    else if (action == ItemlAction.Delete)
+                    else if (action == EmailAction.Delete)
                     {
                         try
                         {

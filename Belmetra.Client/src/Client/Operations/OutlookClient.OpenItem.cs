@@ -14,7 +14,7 @@ namespace Belmetra.Client.Operations
         /// shown, activated and, if an action was asked for, the action finished without an
         /// exception.
         /// </summary>
-        private static bool openInternal(string entryId, string storeId, WebViewTab tab, string? name, string type, string? recipient, ItemlAction action, string? containerFile, string? path, string? url, string? body, OutlookHealthManager? healthManager, ExpectedItem? expected, CancellationToken token)
+        private static bool openInternal(string entryId, string storeId, WebViewTab tab, string? name, string type, string? recipient, EmailAction action, string? containerFile, string? path, string? url, string? body, OutlookHealthManager? healthManager, ExpectedItem? expected, CancellationToken token)
         {
             Logger.Info("Open Outlook " + entryId + " path " + path +  " url" + url);
 
@@ -244,7 +244,7 @@ namespace Belmetra.Client.Operations
 
                     // Reply, reply-all, forward and delete are allowed only on a MailItem. Other
                     // item kinds return false after being displayed.
-                    if (action != ItemlAction.None)
+                    if (action != EmailAction.None)
                     {
                         dynamic? outItem = null;
                         try
@@ -263,10 +263,10 @@ namespace Belmetra.Client.Operations
 
                             switch (action)
                             {
-                                case ItemlAction.Reply:
-                                case ItemlAction.ReplyAll:
-                                case ItemlAction.Forward:
-                                case ItemlAction.Delete:
+                                case EmailAction.Reply:
+                                case EmailAction.ReplyAll:
+                                case EmailAction.Forward:
+                                case EmailAction.Delete:
                                     outItem = Action(action, body, token);
                                     break;
                             }

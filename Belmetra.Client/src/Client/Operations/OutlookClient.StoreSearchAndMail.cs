@@ -504,7 +504,7 @@ namespace Belmetra.Client.Operations
                             // File information is optional
                         }
 
-                        if (open(containerList, containerString, senderTab, subject, "MAIL", from, ItemlAction.Reply,
+                        if (open(containerList, containerString, senderTab, subject, "MAIL", from, EmailAction.Reply,
                             containerFile, path, url, body, null, docOps.ExpectedOutlookItem(document), token))
                         {
                             Logger.Info("Successfully opened native Outlook reply for document " + documentId);

@@ -401,22 +401,22 @@ namespace Belmetra.Client.Operations
 			}
 		}
 
-		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, ItemlAction action, CancellationToken token)
+		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, EmailAction action, CancellationToken token)
 		{
 			return open(entryId, storeId, tab, name, type, recipient, action, null, null, null, null, null, null, token);
 		}
 
-		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, ItemlAction action, string containerFile, string path, string url, CancellationToken token)
+		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, EmailAction action, string containerFile, string path, string url, CancellationToken token)
 		{
 			return open(entryId, storeId, tab, name, type, recipient, action, containerFile, path, url, null, null, null, token);
 		}
 
-		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, ItemlAction action, string containerFile, string path, string url, string body, CancellationToken token)
+		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, EmailAction action, string containerFile, string path, string url, string body, CancellationToken token)
 		{
 			return open(entryId, storeId, tab, name, type, recipient, action, containerFile, path, url, body, null, null, token);
 		}
 
-		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, ItemlAction action, string containerFile, string path, string url, string body, OutlookHealthManager healthManager, ExpectedItem expected, CancellationToken token)
+		public static bool open(string entryId, string storeId, WebViewTab tab, string name, string type, string recipient, EmailAction action, string containerFile, string path, string url, string body, OutlookHealthManager healthManager, ExpectedItem expected, CancellationToken token)
 		{
 			// Ensure COM operations run on STA thread
 			if (System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA)
