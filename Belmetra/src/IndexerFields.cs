@@ -251,11 +251,11 @@ namespace Belmetra
             filenames = "";
             baseSubject = "";
             // The trailing ';' yields a fifth, empty element, which is ignored.
-            string[] timeSequenceArray = input.Split(';');
-            cc = timeSequenceArray[0].Replace("###", ";");
-            bcc = timeSequenceArray[1].Replace("###", ";");
-            filenames = timeSequenceArray[2].Replace("###", ";");
-            baseSubject = timeSequenceArray[3].Replace("###", ";");
+            string[] parts = input.Split(';');
+            cc = parts[0].Replace("###", ";");
+            bcc = parts[1].Replace("###", ";");
+            filenames = parts[2].Replace("###", ";");
+            baseSubject = parts[3].Replace("###", ";");
         }
         
         /// <summary>

@@ -183,19 +183,19 @@ namespace Belmetra.Client
             BeforeInitializeComponents();
 
 
-            AppDomain.CurrentDomain.UnhandledException += (s, y) =>
+            AppDomain.CurrentDomain.UnhandledException += (s, args) =>
             {
-                dumpeUncaught(y.ExceptionObject);
+                DumpUncaught(args.ExceptionObject);
             };
 
             // Marking the exception observed keeps it from escalating to a process failure; it is
             // only written to the error file.
-            TaskScheduler.UnobservedTaskException += (s, ar) =>
+            TaskScheduler.UnobservedTaskException += (s, args) =>
             {
-                dumpeUncaught(ar.Exception);
+                DumpUncaught(args.Exception);
 
                 // Prevent default process kill
-                ar.SetObserved();
+                args.SetObserved();
             };
 
 
@@ -237,7 +237,7 @@ namespace Belmetra.Client
         /// <summary>
         /// Appends to a per-process file, so repeated errors in one run collect in a single file.
         /// </summary>
-        private static void dumpeUncaught(object e)
+        private static void DumpUncaught(object e)
         {
             try
             {

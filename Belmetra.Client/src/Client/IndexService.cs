@@ -29,9 +29,9 @@ namespace Belmetra.Client
         private int processPort = 7577;
         public IndexService(bool showWindow)
         {
-            var w = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             GetTcpPorts();
-            Console.WriteLine("got port after " + w.Elapsed);
+            Console.WriteLine("got port after " + stopwatch.Elapsed);
             this.showWindow = showWindow;
         }
 
@@ -155,18 +155,18 @@ namespace Belmetra.Client
         {
             if (!App.IsDebug())
             {
-                TcpListener TCPlistener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                TCPlistener.Start();
-                indexPort = ((System.Net.IPEndPoint)TCPlistener.LocalEndpoint).Port;
-                TcpListener TCPlistener2 = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                TCPlistener2.Start();
-                previewPort = ((System.Net.IPEndPoint)TCPlistener2.LocalEndpoint).Port;
-                TcpListener TCPlistener3 = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                TCPlistener3.Start();
-                processPort = ((System.Net.IPEndPoint)TCPlistener3.LocalEndpoint).Port;
-                TCPlistener.Stop();
-                TCPlistener2.Stop();
-                TCPlistener3.Stop();
+                TcpListener indexListener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                indexListener.Start();
+                indexPort = ((System.Net.IPEndPoint)indexListener.LocalEndpoint).Port;
+                TcpListener previewListener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                previewListener.Start();
+                previewPort = ((System.Net.IPEndPoint)previewListener.LocalEndpoint).Port;
+                TcpListener processListener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                processListener.Start();
+                processPort = ((System.Net.IPEndPoint)processListener.LocalEndpoint).Port;
+                indexListener.Stop();
+                previewListener.Stop();
+                processListener.Stop();
             }
             else
             {

@@ -175,9 +175,9 @@ namespace Belmetra.Client {
 		{
 			// Enumeration runs on its own STA thread, which EnumerateStores requires; the token is
 			// never cancelled in this class.
-			Thread h = new Thread(new ThreadStart(() => { OutlookClient.EnumerateStores(true, cancellationTokenSource.Token); }));
-			h.SetApartmentState(ApartmentState.STA);
-			h.Start();
+			Thread thread = new Thread(new ThreadStart(() => { OutlookClient.EnumerateStores(true, cancellationTokenSource.Token); }));
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
 		}
 	}
 	

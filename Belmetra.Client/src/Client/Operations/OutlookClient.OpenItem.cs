@@ -79,7 +79,7 @@ namespace Belmetra.Client.Operations
                     var totalStopwatch = Stopwatch.StartNew();
                     bool anyTimedOut = false;
                     Exception? operationError = null;
-                    Exception? err1 = null;
+                    Exception? storeLookupError = null;
 
                     entry = FilterExpected(TryWithTimeout<object>(() => 
                     {
@@ -91,10 +91,10 @@ namespace Belmetra.Client.Operations
                          {
                              Logger.Info("Error 2 "+e.Message + " store " + storeId);
                              Logger.Info("No item " + entryId);
-                             err1 = e;
+                             storeLookupError = e;
                              return null;
                          }
-                    }, namespaceCallTimeout, token, out bool t1Timeout), expected);
+                    }, namespaceCallTimeout, token, out bool storeLookupTimedOut), expected);
                     
                     // Errors and timeouts from the store-specific lookup count toward store health
                     // only when no store id was given. With a store id, a miss there is expected
@@ -102,12 +102,12 @@ namespace Belmetra.Client.Operations
                     // result is counted.
                     if (storeId == null)
                     {
-                        anyTimedOut |= t1Timeout;
-                        if (!t1Timeout && operationError == null) operationError = err1;
+                        anyTimedOut |= storeLookupTimedOut;
+                        if (!storeLookupTimedOut && operationError == null) operationError = storeLookupError;
                     }
                     if (entry == null && storeId != null)
                     {
-                        Exception? err2 = null;
+                        Exception? entryOnlyLookupError = null;
                         entry = FilterExpected(TryWithTimeout<object>(() =>
                         {
                             try
@@ -116,12 +116,12 @@ namespace Belmetra.Client.Operations
                             }
                             catch (System.Exception e)
                             {
-                                err2 = e;
+                                entryOnlyLookupError = e;
                                 return null;
                             }
-                        }, namespaceCallTimeout, token, out bool t2Timeout), expected);
-                        anyTimedOut |= t2Timeout;
-                        if (!t2Timeout && operationError == null) operationError = err2;
+                        }, namespaceCallTimeout, token, out bool entryOnlyLookupTimedOut), expected);
+                        anyTimedOut |= entryOnlyLookupTimedOut;
+                        if (!entryOnlyLookupTimedOut && operationError == null) operationError = entryOnlyLookupError;
                     }
                     // The public-folder and shared-calendar lookups do not feed anyTimedOut or
                     // operationError, so a failure in these stores never marks the url's store as
@@ -131,14 +131,14 @@ namespace Belmetra.Client.Operations
                         entry = FilterExpected(TryWithTimeout<object>(() => 
                         {
                             return mapiNameSpace.Session.GetItemFromID(entryId, pfStoreId);
-                        }, namespaceCallTimeout, token, out var pf), expected);
+                        }, namespaceCallTimeout, token, out _), expected);
                     }
                     if (entry == null && sharedFolder != null)
                     {
                         entry = FilterExpected(TryWithTimeout<object>(() => 
                         {
                             return mapiNameSpace.Session.GetItemFromID(entryId, sharedFolder);
-                        }, namespaceCallTimeout, token, out var shared), expected);
+                        }, namespaceCallTimeout, token, out _), expected);
                     }
                     // The store search runs only when every input it needs is present: a container
                     // file, a path, a non-empty url and a health manager. It gets 2000 ms, four

@@ -521,12 +521,12 @@ namespace Belmetra.Client.Operations
                     // PickFolder blocks this thread until the dialog closes, so Outlook must be
                     // raised from another thread. The task is cancelled and awaited afterwards so
                     // it never outlives the pick.
-                    var pipeTask = System.Threading.Tasks.Task.Run(() => BringOutlookToFront(cts.Token));
+                    var bringToFrontTask = System.Threading.Tasks.Task.Run(() => BringOutlookToFront(cts.Token));
 
                     // NameSpace is owned by GetNameSpace; release not required.
                     target = GetNameSpace().PickFolder();
                     cts.Cancel();
-                    pipeTask.Wait();
+                    bringToFrontTask.Wait();
                 }
             }
             catch (Exception caught)

@@ -45,7 +45,7 @@ namespace Belmetra.Client.Operations
                     {
                         try
                         {
-                            bool check = false;
+                            bool storeMatches = false;
                             if (!bruteForce)
                             {
                                 Logger.Info(new string('-', 50));
@@ -61,32 +61,32 @@ namespace Belmetra.Client.Operations
                                 // record-key check below.
                                 if (fqFilePath == containerFile)
                                 {
-                                    check = true;
+                                    storeMatches = true;
                                     Logger.Info("Match found in store: " + store.DisplayName + " with  " + fqFilePath);
                                 }
-                                if (!check)
+                                if (!storeMatches)
                                 {
                                     string recordKey = GetPropertyValue(store, PR_RECORD_KEY);
-                                    var testId = "";
-                                    // When the key is missing, TryGetValue leaves testId null, and
-                                    // the null check then skips the URL test. A null recordKey
-                                    // from GetPropertyValue would make TryGetValue throw, and the
-                                    // store-level catch then handles it.
-                                    storeDictionary.TryGetValue(recordKey, out testId);
-                                    if (testId != null && url != null && url.StartsWith("pst://" + testId))
+                                    var indexedStoreId = "";
+                                    // When the key is missing, TryGetValue leaves indexedStoreId
+                                    // null, and the null check then skips the URL test. A null
+                                    // recordKey from GetPropertyValue would make TryGetValue throw,
+                                    // and the store-level catch then handles it.
+                                    storeDictionary.TryGetValue(recordKey, out indexedStoreId);
+                                    if (indexedStoreId != null && url != null && url.StartsWith("pst://" + indexedStoreId))
                                     {
-                                        check = true;
+                                        storeMatches = true;
                                         Logger.Info("Match found in store: " + store.DisplayName + " with record key " + recordKey);
                                     }
                                 }
                             }
-                            if (check || bruteForce)
+                            if (storeMatches || bruteForce)
                             {
                                 Logger.Info("Match found in store: " + store.DisplayName);
                                 MAPIFolder folder = folderCacheHelper.GetFolderByPath(mapiNameSpace, store, path);
                                 if (folder != null)
                                 {
-                                    object matchingItems = null;
+                                    object firstItem = null;
                                     Items folderItems = null;
                                     try
                                     {
@@ -95,9 +95,9 @@ namespace Belmetra.Client.Operations
                                         // read below throws and the store-level catch handles it.
                                         // An empty folder therefore cannot supply an ID prefix,
                                         // and that store is skipped.
-                                        matchingItems = (folderItems = folder.Items).GetFirst();
-                                        dynamic matchingItemEntryId = ((dynamic)matchingItems).EntryID;
-                                        Logger.Info($"Matching item found: {matchingItemEntryId}");
+                                        firstItem = (folderItems = folder.Items).GetFirst();
+                                        dynamic firstItemEntryId = ((dynamic)firstItem).EntryID;
+                                        Logger.Info($"Matching item found: {firstItemEntryId}");
 
                                         // The hit's EntryID is rebuilt from two parts: everything
                                         // except the last 16 characters comes from the first item
@@ -107,7 +107,7 @@ namespace Belmetra.Client.Operations
                                         // characters, and the hit contributes its final 16. Either
                                         // ID shorter than 16 characters makes Substring throw, and
                                         // the store-level catch handles that.
-                                        string entryIdStart = matchingItemEntryId.Substring(0, matchingItemEntryId.Length - 16);
+                                        string entryIdStart = firstItemEntryId.Substring(0, firstItemEntryId.Length - 16);
                                         var spliced = entryIdStart + entryId.Substring(entryId.Length - 16);
                                         object item = doOpen(mapiNameSpace, spliced, null, token, out Exception openError);
                                         // An open error is reported to the caller for every store.
@@ -133,7 +133,7 @@ namespace Belmetra.Client.Operations
                                         // released whether the item is accepted, rejected or
                                         // throws. The accepted item itself is not released here,
                                         // because it is returned to the caller.
-                                        SafeReleaseComObject(matchingItems, "matchingItems");
+                                        SafeReleaseComObject(firstItem, "firstItem");
                                         SafeReleaseComObject(folderItems, "folderItems");
                                         SafeReleaseComObject(folder, "matchingFolder");
                                     }
@@ -452,12 +452,12 @@ namespace Belmetra.Client.Operations
                 if (document != null)
                 {
                     // Extract container and item information for native compose
-                    var containerList = docOps.extendedAttribute(document, "pidTagEntryId");
-                    var containerString = docOps.extendedAttribute(document, "pidTagStoreEntryId");
+                    var itemEntryId = docOps.extendedAttribute(document, "pidTagEntryId");
+                    var storeEntryId = docOps.extendedAttribute(document, "pidTagStoreEntryId");
 
                     // A native reply is attempted when at least one of the item EntryID or the
                     // store EntryID is present.
-                    if (!string.IsNullOrEmpty(containerList) || !string.IsNullOrEmpty(containerString))
+                    if (!string.IsNullOrEmpty(itemEntryId) || !string.IsNullOrEmpty(storeEntryId))
                     {
                         // Try native Outlook reply first
                         var subject = docOps.jsonString(document, "title");
@@ -504,7 +504,7 @@ namespace Belmetra.Client.Operations
                             // File information is optional
                         }
 
-                        if (open(containerList, containerString, senderTab, subject, "MAIL", from, EmailAction.Reply,
+                        if (open(itemEntryId, storeEntryId, senderTab, subject, "MAIL", from, EmailAction.Reply,
                             containerFile, path, url, body, null, docOps.ExpectedOutlookItem(document), token))
                         {
                             Logger.Info("Successfully opened native Outlook reply for document " + documentId);
