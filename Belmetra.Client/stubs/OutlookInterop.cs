@@ -185,5 +185,9 @@ namespace Microsoft.Office.Interop.Outlook
         olAdditionalExchangeMailbox = 4
     }
 
-    public enum OlAddressEntryUserType { olExchangeRemoteUserAddressEntry = 5 }
+    public enum OlAddressEntryUserType
+    {
+        olExchangeUserAddressEntry = 0,
+        olExchangeRemoteUserAddressEntry = 5
+    }
 }

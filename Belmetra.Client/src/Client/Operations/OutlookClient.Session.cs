@@ -234,9 +234,9 @@ namespace Belmetra.Client.Operations
                         // An Exchange user entry yields its primary SMTP address. Any other
                         // entry's Address is returned only if it passes the shape check.
                         var ae = recipient.AddressEntry;
-                        // olExchangeUserAddressEntry (0) or a remote Exchange user.
+                        // An Exchange user or a remote Exchange user.
                         if (ae != null &&
-                            ((int)ae.AddressEntryUserType == 0 ||
+                            (ae.AddressEntryUserType == OlAddressEntryUserType.olExchangeUserAddressEntry ||
                              ae.AddressEntryUserType == OlAddressEntryUserType.olExchangeRemoteUserAddressEntry))
                         {
                             var exUser = ae.GetExchangeUser();
@@ -497,7 +497,7 @@ namespace Belmetra.Client.Operations
 
                     if (outlookHandle != IntPtr.Zero)
                     {
-                        ShowWindow(outlookHandle, 9); // SW_RESTORE
+                        ShowWindow(outlookHandle, SW_RESTORE);
                         SetForegroundWindow(outlookHandle);
                         return;
                     }
@@ -512,7 +512,6 @@ namespace Belmetra.Client.Operations
         internal static MAPIFolder SelectFolder()
         {
             MAPIFolder target = null;
-            Exception ex = null;
             try
             {
                 // we need to run this from either the application handle or a Task
@@ -529,9 +528,8 @@ namespace Belmetra.Client.Operations
                     bringToFrontTask.Wait();
                 }
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                ex = caught;
                 Logger.Error("Error picking folder", ex);
             }
             return target;

@@ -37,11 +37,11 @@ namespace Belmetra.Client.Operations
                     {
                         continue;
                     }
-                    // Only Exchange mailbox stores, stores whose type reads as 0 and non-Exchange
+                    // Only Exchange mailbox stores, primary Exchange mailbox stores and non-Exchange
                     // (personal folder) stores are considered, unless bruteForce is set. With
                     // bruteForce, every store is tried and the file-path and record-key checks are
                     // bypassed.
-                    if (bruteForce || store.ExchangeStoreType == OlExchangeStoreType.olExchangeMailbox || ((int)store.ExchangeStoreType) == 0 || store.ExchangeStoreType == OlExchangeStoreType.olNotExchange)
+                    if (bruteForce || store.ExchangeStoreType == OlExchangeStoreType.olExchangeMailbox || store.ExchangeStoreType == OlExchangeStoreType.olPrimaryExchangeMailbox || store.ExchangeStoreType == OlExchangeStoreType.olNotExchange)
                     {
                         try
                         {

@@ -132,9 +132,8 @@ namespace Belmetra.Client.Operations
 						object val = key.GetValue("UseNewOutlook");
 						// Only a DWORD value counts; a missing value or a value of any other type
 						// reads as classic.
-						if (val is int)
+						if (val is int intVal)
 						{
-							int intVal = (int)val;
 							Logger.Info($"New Outlook detection: UseNewOutlook={intVal}");
 							// 1 = New Outlook enabled, 0 = Classic Outlook
 							return intVal == 1;
@@ -239,9 +238,9 @@ namespace Belmetra.Client.Operations
 			// chain is searched for MAPI_E_NOT_FOUND.
 			for (Exception inner = ex; inner != null; inner = inner.InnerException)
 			{
-				// unchecked is needed because 0x8004010F is above int.MaxValue as a uint; the cast
-				// reinterprets its bits as a negative HResult.
-				if (inner.HResult == unchecked((int)0x8004010F))
+				// unchecked is needed because MAPI_E_NOT_FOUND is above int.MaxValue as a uint; the
+				// cast reinterprets its bits as a negative HResult.
+				if (inner.HResult == unchecked((int)MAPI_E_NOT_FOUND))
 				{
 					return true;
 				}
@@ -382,7 +381,7 @@ namespace Belmetra.Client.Operations
 			if (entryId != null) entryId = entryId.ToUpper();
 			if (storeId != null) storeId = storeId.ToUpper();
 
-			return ((Microsoft.Office.Interop.Outlook._NameSpace)mapiNameSpace).GetItemFromID(entryId, storeId);
+			return mapiNameSpace.GetItemFromID(entryId, storeId);
 			}
 			catch (Exception ex)
 			{
