@@ -159,8 +159,7 @@ namespace Belmetra.Client.Operations
                         url = attachmentUrl
                     };
                     
-                    string localPath = ItemOperations.DownloadItemSync(item, token);
-                    return localPath;
+                    return ItemOperations.DownloadItemSync(item, token);
                 }
                 else
                 {
@@ -263,7 +262,6 @@ namespace Belmetra.Client.Operations
             // With action None or no item, null is returned and the item is left untouched.
             if (action != EmailAction.None && currentItem != null)
             {
-                MailItem item = currentItem;
                 MailItem newItem = null;
 
                 try
@@ -272,25 +270,25 @@ namespace Belmetra.Client.Operations
                     {
                         // Reply, ReplyAll and Forward each return a new unsent MailItem, and the
                         // original stays open until the finally block.
-                        newItem = item.Reply();
+                        newItem = currentItem.Reply();
                     }
                     else if (action == EmailAction.ReplyAll)
                     {
-                        newItem = item.ReplyAll();
+                        newItem = currentItem.ReplyAll();
                     }
                     else if (action == EmailAction.Forward)
                     {
-                        newItem = item.Forward();
+                        newItem = currentItem.Forward();
                     }
                     else if (action == EmailAction.Delete)
                     {
                         try
                         {
-                            string subject = item.Subject ?? "No subject";
-                            string entryId = item.EntryID ?? "No EntryID";
+                            string subject = currentItem.Subject ?? "No subject";
+                            string entryId = currentItem.EntryID ?? "No EntryID";
                             
                             Logger.Info($"Deleting Outlook email: '{subject}' (EntryID: {entryId})");
-                            item.Delete();
+                            currentItem.Delete();
                             Logger.Info($"Successfully deleted Outlook email: '{subject}'");
                             // newItem is still null here, so the finally block leaves the deleted
                             // item alone.
@@ -301,7 +299,7 @@ namespace Belmetra.Client.Operations
                             string subject = "Unknown";
                             // Reading Subject can fail once the delete has failed, so that error
                             // is swallowed to keep the log line.
-                            try { subject = item.Subject ?? "No subject"; } catch { }
+                            try { subject = currentItem.Subject ?? "No subject"; } catch { }
                             
                             Logger.Error($"Failed to delete Outlook email: '{subject}'", ex);
                             // The rethrow is caught by the outer catch below, so the caller gets
@@ -340,8 +338,8 @@ namespace Belmetra.Client.Operations
                     {
                         // The original is closed only when a reply or forward exists. Unsaved
                         // edits to it are discarded, and its window gives way to the new one.
-                        SafeCloseMailItem(item, Microsoft.Office.Interop.Outlook.OlInspectorClose.olDiscard, "original mail item");
-                        SafeReleaseComObject(item, "mailItem");
+                        SafeCloseMailItem(currentItem, Microsoft.Office.Interop.Outlook.OlInspectorClose.olDiscard, "original mail item");
+                        SafeReleaseComObject(currentItem, "mailItem");
                     }
                 }
             }
